@@ -108,6 +108,21 @@ namespace Tinker.BluetoothLink {
             }
         }
 
+        public void Stop() {
+            lock (syncLock) {
+                if (!this.isStarted)
+                    return;
+
+                this.isStarted = false;
+            }
+
+            if (publisher != null) {
+                publisher.StatusChanged -= Publisher_StatusChanged;
+                publisher.Stop();
+                publisher = null;
+            }
+        }
+
         private void Restart() {
             Stop();
             Start();

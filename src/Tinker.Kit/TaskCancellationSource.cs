@@ -1,0 +1,6 @@
+using System.Threading;
+
+namespace Tinker.Kit {
+    public class TaskCancellationSource : CancellationTokenSource {
+    }
+}
