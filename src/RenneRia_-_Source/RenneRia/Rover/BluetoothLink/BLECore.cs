@@ -94,6 +94,7 @@ namespace Tinker.BluetoothLink {
                 completionAction?.Invoke(null, info);
 
                 logger.Info("Bluetooth Core ({0}) did stop background keep alive for ({1})", GetHashCode(), info.Name);
+                coreDelegate?.BLECoreDidStopBackgroundKeppAlive(this, info);
             }, backgroundKeepAliveCancelSource.Token, TaskCreationOptions.None, backgroundKeepAliveQueue);
         }
 
@@ -106,6 +107,9 @@ namespace Tinker.BluetoothLink {
             }
 
             lock (pairingContexts) {
+                foreach (BLEPairingContext context in pairingContexts.Values) {
+                    context.timer?.Dispose();
+                }
                 pairingContexts.Clear();
             }
         }
@@ -138,14 +142,14 @@ namespace Tinker.BluetoothLink {
                 }
                 else if (pairResult == BLEPairResult.Failed) {
                     logger.Debug("Bluetooth Core ({0}) failed to pair with device ({1}) due to error", GetHashCode(), info.Name);
-                    RemovePairingContext(deviceName);
+                    RemovePairingContext(info.Name);
                     string error = string.Format("failed to pair with device ({0}) due to error", info.Name);
                     logger.Error("Bluetooth Core ({0}) {1}", GetHashCode(), error);
                     completionAction?.Invoke(error, info);
                 }
                 else if (pairResult == BLEPairResult.Successful) {
                     logger.Info("Bluetooth Core ({0}) successfully paired with device ({1})", GetHashCode(), info.Name);
-                    RemovePairingContext(deviceName);
+                    RemovePairingContext(info.Name);
                     
                     BackgroundKeepAlive keepAlive = new BackgroundKeepAlive(info, deviceInfo);
                     
@@ -157,6 +161,7 @@ namespace Tinker.BluetoothLink {
                     keepAlive.Start((string error, BLEInfo newInfo) => {
                         if (string.IsNullOrEmpty(error)) {
                             logger.Info("Bluetooth Core ({0}) did start background keep alive for ({1})", GetHashCode(), newInfo.Name);
+                            coreDelegate?.BLECoreDidStartBackgroundKeepAlive(this, newInfo);
                         }
                         else {
                             logger.Warn("Bluetooth Core ({0}) did fail to start background keep alive for ({1}) due to {2}", GetHashCode(), newInfo.Name, error);
