@@ -23,7 +23,6 @@ namespace Windows.Devices.Enumeration {
 
     [Flags]
     public enum DevicePairingKinds {
-        None = 0,
         ConfirmOnly = 1,
         ProvidePin = 4
     }
