@@ -116,18 +116,18 @@ namespace Tinker.BluetoothLink
 
         public async void WriteCharacteristic(String characteristicId, WriteCompleteAction action)
         {
-            List<byte> refPriceList = new List<byte>();
-            refPriceList.AddRange(DataFromInteger16(0));
-            refPriceList.AddRange(DataFromInteger16(1));
-            refPriceList.AddRange(DataFromInteger16(1)); //length
-            refPriceList.AddRange(Encoding.UTF8.GetBytes("V")); //data
+            List<byte> packet = new List<byte>();
+            packet.AddRange(DataFromInteger16(0));
+            packet.AddRange(DataFromInteger16(1));
+            packet.AddRange(DataFromInteger16(1)); //length
+            packet.AddRange(Encoding.UTF8.GetBytes("V")); //data
 
             bool success = false;
             String error = String.Empty;
             try
             {
                 GattCommunicationStatus status =
-                    await gattCharacteristic.WriteValueAsync(refPriceList.ToArray().AsBuffer(), GattWriteOption.WriteWithoutResponse);
+                    await gattCharacteristic.WriteValueAsync(packet.ToArray().AsBuffer(), GattWriteOption.WriteWithoutResponse);
                 if (status == GattCommunicationStatus.Success)
                 {
                     success = true;

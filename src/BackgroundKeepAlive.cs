@@ -99,9 +99,9 @@ namespace Tinker.BluetoothLink
                             {
                                 if (found)
                                 {
-                                    client.WriteCharacteristic(Info.CharacteristicId, (s, error) =>
+                                    client.WriteCharacteristic(Info.CharacteristicId, (written, error) =>
                                     {
-                                        if (s)
+                                        if (written)
                                         {
                                             State = KeepAliveState.StateStarted;
                                             StartTimer();
