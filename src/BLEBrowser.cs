@@ -169,7 +169,7 @@ namespace Tinker.BluetoothLink
             }
 
             DeviceInformation deviceInformation = null;
-            List<DeviceInformation> devices = new List<DeviceInformation>();
+            List<DeviceInformation> devices;
             lock (discoveredDevices)
             {
                 devices = discoveredDevices.Values.ToList();

@@ -189,7 +189,6 @@ namespace Tinker.BluetoothLink
                 return null;
             }
 
-            String findUuid = uuid;
             List<GattCharacteristic> characteristics;
             try
             {
@@ -215,7 +214,7 @@ namespace Tinker.BluetoothLink
             foreach (GattCharacteristic info in characteristics)
             {
                 String iUuid = info.Uuid.ToString();
-                if (!String.IsNullOrEmpty(iUuid) && iUuid.Equals(findUuid, StringComparison.OrdinalIgnoreCase))
+                if (!String.IsNullOrEmpty(iUuid) && iUuid.Equals(uuid, StringComparison.OrdinalIgnoreCase))
                 {
                     characteristicFound = info;
                     break;
